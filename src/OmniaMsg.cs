@@ -1,0 +1,24 @@
+namespace OmniaWCMService
+{
+    /// <summary>
+    /// Header plus raw packet; TaskWCM sends PacketBytes as they are and ignores the header fields.
+    /// </summary>
+    public class OmniaMsg : OmniaMsgHeader
+    {             
+        private byte[] _packet;       
+        
+        public int iDataLen;
+
+        public byte[] PacketBytes
+        {
+            get
+            {
+                return this._packet;
+            }
+            set
+            {
+                this._packet = value;
+            }
+        }
+    }
+}
