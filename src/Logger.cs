@@ -1,6 +1,9 @@
 using log4net;
 using System;
 
+// log4net reads its configuration from the exe's .config file (App.config).
+[assembly: log4net.Config.XmlConfigurator(Watch = false)]
+
 namespace OmniaWCMService
 {
     /// <summary>

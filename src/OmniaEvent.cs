@@ -1,6 +1,5 @@
 using System;
 
-using Logger;
 
 namespace OmniaWCMService
 {

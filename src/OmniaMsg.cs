@@ -5,6 +5,14 @@ namespace OmniaWCMService
     /// </summary>
     public class OmniaMsg : OmniaMsgHeader
     {             
+        /// <summary>
+        /// Values of bType for messages of class IPCSERVER.
+        /// </summary>
+        public enum BCLASSIPCSERVER : byte
+        {
+            OMNIX_REQUEST322 = 0x01     // web client request
+        }
+
         private byte[] _packet;       
         
         public int iDataLen;

@@ -10,6 +10,18 @@ namespace OmniaWCMService
     /// </summary>
     public class OmniaMsgHeader
     {
+        /// <summary>
+        /// Values of bClass: what a message is and so which task handles it.
+        /// </summary>
+        public enum TYPE : byte
+        {
+            IPCCLIENT = 0x01,       // SGM packet for the web clients
+            EMERGENCY237 = 0x02,    // BrokerEmergencyMsg
+            SGDCLIENT = 0x03,       // BrokerSgdMsg
+            IPCSERVER = 0x06,       // web client packet for SGM
+            SIGNALOGDATA137 = 0x07  // diagnostic status for the web clients
+        }
+
         public static readonly byte eObjectTypeCentre = 0;
         public static readonly byte eObjectTypeRS1 = 2;
         public static readonly byte eObjectTypeContr = 3;

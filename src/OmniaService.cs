@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.ServiceProcess;
 
-using Logger;
 
 namespace OmniaWCMService
 {

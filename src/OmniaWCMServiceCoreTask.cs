@@ -6,7 +6,7 @@ using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
 
-using Logger;
+using static OmniaWCMService.Logger;
 
 namespace OmniaWCMService
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using Logger;
 using IPCLib;
 
 namespace OmniaWCMService

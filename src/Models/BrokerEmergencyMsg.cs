@@ -1,5 +1,4 @@
-using Swarco.Mizar.TC.Libs.DataModels.Protobuf;
-using Swarco.Mizar.TC.Libs.DataModels.Protobuf.UserInterface;
+using Braroro.Elvovia.TC.Libs.DataModels.Protobuf.UserInterface;
 
 namespace OmniaWCMService.Models
 {

@@ -1,4 +1,4 @@
-using Swarco.Mizar.TC.Libs.DataModels.Protobuf;
+using Braroro.Elvovia.TC.Libs.DataModels.Protobuf;
 
 
 namespace OmniaWCMService.Models

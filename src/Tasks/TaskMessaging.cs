@@ -4,20 +4,18 @@ using System.Data;
 using System.Collections.Generic;
 using System.Threading;
 using System.Linq;
-using Swarco.Mizar.TC.Libs.Messaging;
-using Swarco.Mizar.TC.Libs.Messaging.Kafka;
-using Swarco.Mizar.TC.Libs.Messaging.RabbitMq;
-using Swarco.Mizar.TC.Libs.Messaging.Mqtt;
-using Swarco.Mizar.TC.Libs.Messaging.Models;
-using Swarco.Mizar.TC.Libs.Messaging.Abstractions;
-using Swarco.Mizar.TC.Libs.Abstractions;
-using Swarco.Mizar.TC.Libs.Abstractions.Messaging;
-using Swarco.Mizar.TC.Libs.DataModels.Protobuf;
-using Swarco.Mizar.TC.Libs.DataModels.Protobuf.UserInterface;
+using Braroro.Elvovia.TC.Libs.Messaging.Kafka;
+using Braroro.Elvovia.TC.Libs.Messaging.RabbitMq;
+using Braroro.Elvovia.TC.Libs.Messaging.Mqtt;
+using Braroro.Elvovia.TC.Libs.Messaging.Models;
+using Braroro.Elvovia.TC.Libs.Messaging.Abstractions;
+using Braroro.Elvovia.TC.Libs.DataModels.Protobuf;
+using Braroro.Elvovia.TC.Libs.DataModels.Protobuf.UserInterface;
 using Google.Protobuf.WellKnownTypes;
 using Google.Protobuf;
-using Messaging.Abstractions;
-using Messaging.Models;
+using CommandType = Braroro.Elvovia.TC.Libs.DataModels.Protobuf.CommandType;
+using Enum = System.Enum;
+using Type = System.Type;
 
 namespace OmniaWCMService.Tasks
 {
