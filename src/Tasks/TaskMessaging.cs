@@ -220,8 +220,7 @@ namespace OmniaWCMService.Tasks
             if (_messageBroker != null)
             {
                 _messageBroker.Unsubscribe();
-                // Connected was attached as _messageBroker_Connected, not MessageBroker_Connected.
-                _messageBroker.Connected -= MessageBroker_Connected;
+                _messageBroker.Connected -= _messageBroker_Connected;
                 _messageBroker.Disconnected -= MessageBroker_Disconnected;
                 _messageBroker.MessageReceived -= MessageBroker_MessageReceivedWithTopic;
             }
