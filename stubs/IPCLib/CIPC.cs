@@ -214,12 +214,7 @@ namespace IPCLib
             {
                 Socket socket = link.Client.Client;
                 if (link.IsClosed())
-                {
-                    _inLinks.Remove(link);
-                    link.Client.Close();
-                    Trace("link from " + (link.Name ?? "unknown") + " closed");
-                    return;
-                }
+                    throw new IOException("closed by the other side");
                 while (socket.Available > 0)
                 {
                     byte[] chunk = new byte[socket.Available];

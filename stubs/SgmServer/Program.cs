@@ -1,9 +1,8 @@
 // Stand-in for the SGM server, a host program that can't be had here. It logs on as SGM with the
-// IPC stand-in and sends every packet it receives back to its sender unchanged. A line of hex
-// typed on its console is sent as a packet to every other party, as SGM sends its events.
+// IPC stand-in and sends every packet it receives from WCM back to WCM unchanged. A line of hex typed
+// on its console is sent as a packet to WCM, as SGM sends its events.
 using System;
 using System.Collections.Concurrent;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using IPCLib;
@@ -13,6 +12,11 @@ namespace SgmServer
     internal static class Program
     {
         private const string MyName = "SGM";
+
+        /// <summary>
+        /// The party that SGM serves.
+        /// </summary>
+        private const string Client = "WCM";
 
         /// <summary>
         /// Usage: SgmServer.exe [address file]; the default is spxtcp.dat in the current folder.
@@ -28,11 +32,7 @@ namespace SgmServer
                 Console.Error.WriteLine("SGM: " + ipc.GetError_SPX());
                 return 1;
             }
-            string[] parties = File.ReadAllLines(addressFile)
-                .Select(line => line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
-                .Where(fields => fields.Length == 3 && !fields[0].StartsWith("#") && fields[0] != MyName)
-                .Select(fields => fields[0]).ToArray();
-            Console.WriteLine("SGM: logged on, echoing packets from " + string.Join(", ", parties));
+            Console.WriteLine("SGM: logged on, echoing packets from " + Client);
 
             var typed = new BlockingCollection<string>();
             new Thread(() =>
@@ -45,14 +45,11 @@ namespace SgmServer
             while (true)
             {
                 ipc.Gestore_SPX();
-                foreach (string party in parties)
+                byte[] received;
+                while (ipc.ReceiveData(out received, Client) > 0)
                 {
-                    byte[] packet;
-                    while (ipc.ReceiveData(out packet, party) > 0)
-                    {
-                        ipc.SendData(packet, packet.Length, party);
-                        Console.WriteLine("SGM: echoed " + packet.Length + " bytes to " + party);
-                    }
+                    ipc.SendData(received, received.Length, Client);
+                    Console.WriteLine("SGM: echoed " + received.Length + " bytes to " + Client);
                 }
                 string hex;
                 while (typed.TryTake(out hex))
@@ -67,8 +64,7 @@ namespace SgmServer
                         Console.WriteLine("SGM: not hex: " + hex);
                         continue;
                     }
-                    foreach (string party in parties)
-                        Console.WriteLine("SGM: sent " + packet.Length + " bytes to " + party + (ipc.SendData(packet, packet.Length, party) == 0 ? "" : ": " + ipc.GetError_SPX()));
+                    Console.WriteLine("SGM: sent " + packet.Length + " bytes to " + Client + (ipc.SendData(packet, packet.Length, Client) == 0 ? "" : ": " + ipc.GetError_SPX()));
                 }
                 Thread.Sleep(20);
             }
