@@ -43,7 +43,12 @@ namespace SuperWebSocket
                 // websocket-sharp offers only TLS 1.0 unless told otherwise.
                 _server.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
             }
-            _server.AddWebSocketService<WebSocketSession>("/", session => session.Server = this);
+            // SuperWebSocket negotiates no extension (permessage-deflate): its clients get plain frames.
+            _server.AddWebSocketService<WebSocketSession>("/", session =>
+            {
+                session.Server = this;
+                session.IgnoreExtensions = true;
+            });
             _stopping = false;
             _server.Start();
         }
