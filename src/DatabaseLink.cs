@@ -2,13 +2,15 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Generic;
+using System.Threading;
 
 namespace OmniaWCMService
 {
 	/// <summary>
 	/// One connection and one command are shared by every call. Each Execute method opens the
 	/// connection, runs, closes it and clears the parameters, so parameters added beforehand apply
-	/// only to the next execute.
+	/// only to the same thread's next execute. Between BeginTransaction and its commit or rollback
+	/// the connection stays open.
 	/// </summary>
 	public class DatabaseLink
 	{
@@ -21,6 +23,11 @@ namespace OmniaWCMService
 		/// Serialises the locked methods' use of the shared connection and command across threads.
 		/// </summary>
 		private readonly object _oConnSemaphore;
+
+		/// <summary>
+		/// Parameters added on each thread, waiting for that thread's next execute.
+		/// </summary>
+		private readonly ThreadLocal<List<SqlParameter>> _parameters = new ThreadLocal<List<SqlParameter>>(() => new List<SqlParameter>());
 
 		public CommandType CommandType { get => _sComm.CommandType; set => _sComm.CommandType = value; }
 		public string ConnString { get => _strConnString; }
@@ -56,7 +63,8 @@ namespace OmniaWCMService
 				try
 				{
 					_sComm.CommandText = strQuery;
-					_sc.Open();
+					TakeParameters();
+					if (_st == null) _sc.Open();
 					// No rows makes ExecuteScalar return null, which converts to 0 with bRet still
 					// true. A NULL column value throws instead and returns false.
 					iRet = Convert.ToInt32(_sComm.ExecuteScalar());
@@ -70,7 +78,7 @@ namespace OmniaWCMService
 
 				// This runs after both success and failure. Clearing parameters here keeps them
 				// from leaking into the next query.
-				if (_sc.State == ConnectionState.Open)
+				if (_st == null && _sc.State == ConnectionState.Open)
 					_sc.Close();
 				_sComm.Parameters.Clear();
 			}
@@ -88,14 +96,14 @@ namespace OmniaWCMService
 
 			sp.SqlDbType = type;
 
-			_sComm.Parameters.Add(sp);
+			_parameters.Value.Add(sp);
 		}
 
 		public void AddParameter(string paramName, object paramValue, ParameterDirection parameterDirection)
 		{
 			SqlParameter sp = new SqlParameter(paramName, paramValue);
 			sp.Direction = parameterDirection;
-			_sComm.Parameters.Add(sp);
+			_parameters.Value.Add(sp);
 		}
 
 		public void AddParameter(string paramName, object paramValue)
@@ -117,12 +125,21 @@ namespace OmniaWCMService
 
 			try
 			{
-				_sComm.Parameters.Add(sp);
+				_parameters.Value.Add(sp);
 			}
 			catch (Exception e)
 			{
 				Logger.Instance.Error(e.Message + "\n" + e.StackTrace);
 			}
+		}
+
+		/// <summary>
+		/// Moves the calling thread's parameters onto the shared command; called under the lock.
+		/// </summary>
+		private void TakeParameters()
+		{
+			_sComm.Parameters.AddRange(_parameters.Value.ToArray());
+			_parameters.Value.Clear();
 		}
 
 		/// <summary>
@@ -137,10 +154,11 @@ namespace OmniaWCMService
 				using (DataSet dDataSet = new DataSet())
 				{
 					_sComm.CommandText = strQuery;
+					TakeParameters();
 
 					try
 					{
-						_sc.Open();
+						if (_st == null) _sc.Open();
 						using (SqlDataAdapter sda = new SqlDataAdapter(_sComm))
 						{
 							sda.Fill(dDataSet);
@@ -153,7 +171,7 @@ namespace OmniaWCMService
 						bRet = false;
 					}
 
-					if (_sc.State == ConnectionState.Open)
+					if (_st == null && _sc.State == ConnectionState.Open)
 						_sc.Close();
 
 					if (bRet)
@@ -170,10 +188,11 @@ namespace OmniaWCMService
 			lock (_oConnSemaphore)
 			{
 				_sComm.CommandText = strQuery;
+				TakeParameters();
 
 				try
 				{
-					_sc.Open();
+					if (_st == null) _sc.Open();
 					_sComm.ExecuteNonQuery();
 				}
 				catch (Exception e)
@@ -183,7 +202,7 @@ namespace OmniaWCMService
 					bRet = false;
 				}
 
-				if (_sc.State == ConnectionState.Open)
+				if (_st == null && _sc.State == ConnectionState.Open)
 					_sc.Close();
 				_sComm.Parameters.Clear();
 			}
@@ -201,9 +220,9 @@ namespace OmniaWCMService
 			{
 				try
 				{
-					_sc.Open();
+					if (_st == null) _sc.Open();
 
-					using (SqlBulkCopy bc = new SqlBulkCopy(_sc))
+					using (SqlBulkCopy bc = new SqlBulkCopy(_sc, SqlBulkCopyOptions.Default, _st))
 					{
 						// dt.TableName is used as the destination table on the server.
 						bc.DestinationTableName = dt.TableName;
@@ -216,7 +235,7 @@ namespace OmniaWCMService
 					Logger.Instance.Error("Bulk insert failed on table [" + dt.TableName + "] : " + e.Message);
 				}
 
-				if (_sc.State == ConnectionState.Open)
+				if (_st == null && _sc.State == ConnectionState.Open)
 					_sc.Close();
 			}
 
@@ -293,78 +312,108 @@ namespace OmniaWCMService
 		}
 
 		/// <summary>
-		/// Returns false unless the connection is already open.
+		/// Opens the connection, which then stays open until the commit or rollback. Returns false
+		/// when the transaction can't be begun.
 		/// </summary>
 		public bool BeginTransaction()
 		{
-			if (_sc.State == ConnectionState.Open)
+			lock (_oConnSemaphore)
 			{
-				_st = _sc.BeginTransaction();
-				_sComm.Transaction = _st;
-				return (true);
+				try
+				{
+					if (_st == null) _sc.Open();
+					if (_sc.State == ConnectionState.Open)
+					{
+						_st = _sc.BeginTransaction();
+						_sComm.Transaction = _st;
+						return (true);
+					}
+				}
+				catch (Exception e)
+				{
+					Logger.Instance.Error(e.Message + "\n" + e.StackTrace);
+					if (_st == null && _sc.State == ConnectionState.Open)
+						_sc.Close();
+				}
 			}
 
 			return (false);
 		}
 
 		/// <summary>
-		/// Returns false when no transaction was begun.
+		/// Returns false when no transaction was begun. Ends the transaction and closes the
+		/// connection.
 		/// </summary>
 		public bool CommitTransaction()
 		{
 			bool bRet = true;
 
-			if (_st != null)
+			lock (_oConnSemaphore)
 			{
-				try
+				if (_st != null)
 				{
-					_st.Commit();
+					try
+					{
+						_st.Commit();
+					}
+					catch (Exception e)
+					{
+						Logger.Instance.Error(e.Message + "\n" + e.StackTrace);
+						bRet = false;
+					}
+					_st = null;
+					_sComm.Transaction = null;
+					_sc.Close();
 				}
-				catch (Exception e)
-				{
-					Logger.Instance.Error(e.Message + "\n" + e.StackTrace);
+				else
 					bRet = false;
-				}
 			}
-			else
-				bRet = false;
 
 			return (bRet);
 		}
 
 		public void RollbackTransaction()
 		{
-			if (_st != null)
+			lock (_oConnSemaphore)
 			{
-				try
+				if (_st != null)
 				{
-					_st.Rollback();
-				}
-				catch
-				{
-					// Ignore it since we in Rollback already
+					try
+					{
+						_st.Rollback();
+					}
+					catch
+					{
+						// Ignore it since we in Rollback already
+					}
+					_st = null;
+					_sComm.Transaction = null;
+					_sc.Close();
 				}
 			}
 		}
 
 		/// <summary>
-		/// Always leaves the connection closed, whatever the result.
+		/// Leaves the connection closed, whatever the result, unless a transaction holds it open.
 		/// </summary>
 		public bool isConnected()
 		{
 			bool bRet = false;
-			try
+			lock (_oConnSemaphore)
 			{
-				_sc.Open();
-				bRet = _sc.State == ConnectionState.Open;
-			}
-			catch
-			{
-				bRet = false;
-			}
-			finally
-			{
-				_sc.Close();
+				try
+				{
+					if (_st == null) _sc.Open();
+					bRet = _sc.State == ConnectionState.Open;
+				}
+				catch
+				{
+					bRet = false;
+				}
+				finally
+				{
+					if (_st == null) _sc.Close();
+				}
 			}
 			return bRet;
 		}
@@ -373,14 +422,15 @@ namespace OmniaWCMService
 		{
 			DataTable dData = null;
 			bool bRet = true;
-			_sComm.CommandText = strQuery;
 			lock (_oConnSemaphore)
 			{
+				_sComm.CommandText = strQuery;
+				TakeParameters();
 				using (DataSet dDataSet = new DataSet())
 				{
 					try
 					{
-						_sc.Open();
+						if (_st == null) _sc.Open();
 						_sComm.Prepare();
 						using (SqlDataAdapter sda = new SqlDataAdapter(_sComm))
 						{
@@ -394,7 +444,7 @@ namespace OmniaWCMService
 						bRet = false;
 					}
 
-					if (_sc.State == ConnectionState.Open)
+					if (_st == null && _sc.State == ConnectionState.Open)
 						_sc.Close();
 
 					if (bRet)
@@ -408,24 +458,28 @@ namespace OmniaWCMService
 		public bool ExecuteNonQueryWithPrepare(string strQuery)
 		{
 			bool bRet = true;
-			_sComm.CommandText = strQuery;
-
-			try
+			lock (_oConnSemaphore)
 			{
-				_sc.Open();
-				_sComm.Prepare();
-				_sComm.ExecuteNonQuery();
-			}
-			catch (Exception e)
-			{
-				Logger.Instance.Error("error executing the query " + strQuery.ToUpper());
-				Logger.Instance.Error(e.Message);
-				bRet = false;
-			}
+				_sComm.CommandText = strQuery;
+				TakeParameters();
 
-			if (_sc.State == ConnectionState.Open)
-				_sc.Close();
-			_sComm.Parameters.Clear();
+				try
+				{
+					if (_st == null) _sc.Open();
+					_sComm.Prepare();
+					_sComm.ExecuteNonQuery();
+				}
+				catch (Exception e)
+				{
+					Logger.Instance.Error("error executing the query " + strQuery.ToUpper());
+					Logger.Instance.Error(e.Message);
+					bRet = false;
+				}
+
+				if (_st == null && _sc.State == ConnectionState.Open)
+					_sc.Close();
+				_sComm.Parameters.Clear();
+			}
 
 			return bRet;
 		}
@@ -469,38 +523,42 @@ namespace OmniaWCMService
 		public bool ExecuteNonQueryWithPrepareAndOutputParameters(string strQuery, ref Dictionary<string, object> vParameters)
 		{
 			bool bRet = true;
-			_sComm.CommandText = strQuery;
-
-			try
+			lock (_oConnSemaphore)
 			{
-				_sc.Open();
-				_sComm.Prepare();
-				_sComm.ExecuteNonQuery();
+				_sComm.CommandText = strQuery;
+				TakeParameters();
 
-				//save out param
-				if (vParameters != null)
+				try
 				{
-					Dictionary<string, object> vReturnParameters = new Dictionary<string, object>();
-					foreach (KeyValuePair<string, object> kv in vParameters)
+					if (_st == null) _sc.Open();
+					_sComm.Prepare();
+					_sComm.ExecuteNonQuery();
+
+					//save out param
+					if (vParameters != null)
 					{
-						string strKey = kv.Key;
-						object val = _sComm.Parameters[strKey].Value;
-						vReturnParameters.Add(strKey, val);
+						Dictionary<string, object> vReturnParameters = new Dictionary<string, object>();
+						foreach (KeyValuePair<string, object> kv in vParameters)
+						{
+							string strKey = kv.Key;
+							object val = _sComm.Parameters[strKey].Value;
+							vReturnParameters.Add(strKey, val);
+						}
+						vParameters = vReturnParameters;
 					}
-					vParameters = vReturnParameters;
 				}
-			}
-			catch (Exception e)
-			{
-				Logger.Instance.Error("error executing the query " + strQuery.ToUpper());
-				Logger.Instance.Error(e.Message);
+				catch (Exception e)
+				{
+					Logger.Instance.Error("error executing the query " + strQuery.ToUpper());
+					Logger.Instance.Error(e.Message);
 
-				bRet = false;
-			}
+					bRet = false;
+				}
 
-			if (_sc.State == ConnectionState.Open)
-				_sc.Close();
-			_sComm.Parameters.Clear();
+				if (_st == null && _sc.State == ConnectionState.Open)
+					_sc.Close();
+				_sComm.Parameters.Clear();
+			}
 
 			return bRet;
 		}
@@ -514,7 +572,8 @@ namespace OmniaWCMService
 				try
 				{
 					_sComm.CommandText = strQuery;
-					_sc.Open();
+					TakeParameters();
+					if (_st == null) _sc.Open();
 					result = _sComm.ExecuteScalar();
 				}
 				catch (Exception e)
@@ -525,7 +584,7 @@ namespace OmniaWCMService
 					bRet = false;
 				}
 
-				if (_sc.State == ConnectionState.Open)
+				if (_st == null && _sc.State == ConnectionState.Open)
 					_sc.Close();
 				_sComm.Parameters.Clear();
 			}
