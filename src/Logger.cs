@@ -91,9 +91,8 @@ namespace OmniaWCMService
             {
                 // Format arguments follow the exception, so callers pass null for ex before them.
                 // An Exception given second binds to ex, not to a placeholder. With no arguments,
-                // a brace in what makes string.Format throw FormatException, and a null what
-                // throws ArgumentNullException.
-                this.log.Debug(string.Format(what, formatArguments), ex);
+                // what is logged as it is, braces included.
+                this.log.Debug(Format(what, formatArguments), ex);
                 // True means the level was enabled and the message was handed to log4net.
                 return true;
             }
@@ -111,7 +110,7 @@ namespace OmniaWCMService
         {
             if (log.IsInfoEnabled)
             {
-                this.log.Info(string.Format(what, formatArguments), ex);
+                this.log.Info(Format(what, formatArguments), ex);
                 return true;
             }
             return false;
@@ -128,7 +127,7 @@ namespace OmniaWCMService
         {
             if (log.IsWarnEnabled)
             {
-                this.log.Warn(string.Format(what, formatArguments), ex);
+                this.log.Warn(Format(what, formatArguments), ex);
                 return true;
             }
             return false;
@@ -145,7 +144,7 @@ namespace OmniaWCMService
         {
             if (log.IsErrorEnabled)
             {
-                this.log.Error(string.Format(what, formatArguments), ex);
+                this.log.Error(Format(what, formatArguments), ex);
                 return true;
             }
             return false;
@@ -162,10 +161,19 @@ namespace OmniaWCMService
         {
             if (log.IsFatalEnabled)
             {
-                this.log.Fatal(string.Format(what, formatArguments), ex);
+                this.log.Fatal(Format(what, formatArguments), ex);
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The message with its format arguments put in. A message given no arguments is kept as
+        /// it is, so a brace from an exception message or a query is no format item.
+        /// </summary>
+        internal static string Format(string what, object[] formatArguments)
+        {
+            return formatArguments.Length == 0 ? what : string.Format(what, formatArguments);
         }
     }
 }

@@ -484,10 +484,10 @@ namespace OmniaWCMService
         public void Debug(string what, Exception ex = null, params object[] formatArguments)
         {
             // Events are kept only when the logger reports the message as logged; Debug has no
-            // counter. Line breaks become </BR> in the stored text only. The message is a format
-            // string, so literal braces must be doubled.
+            // counter. Line breaks become </BR> in the stored text only. A message given format
+            // arguments is a format string, so its literal braces must be doubled.
             if (Logger.Instance.Debug(TaskName + " - " + what, ex, formatArguments))
-                _logs.Enqueue(new OmniaEvent(EventType.Debug, TaskName + " - " + String.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
+                _logs.Enqueue(new OmniaEvent(EventType.Debug, TaskName + " - " + Logger.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
         }
 
         /// <summary>
@@ -501,7 +501,7 @@ namespace OmniaWCMService
                 // Counters count only messages the logger accepted. They are plain uint increments
                 // and wrap to 0 after uint.MaxValue.
                 _infoCounter++;
-                _logs.Enqueue(new OmniaEvent(EventType.Info, TaskName + " - " + String.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
+                _logs.Enqueue(new OmniaEvent(EventType.Info, TaskName + " - " + Logger.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
             }
         }
 
@@ -514,7 +514,7 @@ namespace OmniaWCMService
             if (Logger.Instance.Warning(TaskName + " - " + what, ex, formatArguments))
             {
                 _warningCounter++;
-                _logs.Enqueue(new OmniaEvent(EventType.Warning, TaskName +  " - " + String.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
+                _logs.Enqueue(new OmniaEvent(EventType.Warning, TaskName +  " - " + Logger.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
             }
         }
 
@@ -527,7 +527,7 @@ namespace OmniaWCMService
             if (Logger.Instance.Error(TaskName + " - " + what, ex, formatArguments))
             {
                 _errorCounter++;
-                _logs.Enqueue(new OmniaEvent(EventType.Error, TaskName +  " - " + String.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
+                _logs.Enqueue(new OmniaEvent(EventType.Error, TaskName +  " - " + Logger.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
             }
         }
 
@@ -540,7 +540,7 @@ namespace OmniaWCMService
             if (Logger.Instance.Fatal(TaskName + " - " + what, ex, formatArguments))
             {
                 _fatalCounter++;
-                _logs.Enqueue(new OmniaEvent(EventType.Fatal, TaskName +  " - " + String.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
+                _logs.Enqueue(new OmniaEvent(EventType.Fatal, TaskName +  " - " + Logger.Format(what.Replace(Environment.NewLine, "</BR>"), formatArguments)));
             }
         }
 

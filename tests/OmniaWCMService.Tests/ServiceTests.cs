@@ -62,7 +62,7 @@ namespace OmniaWCMService.Tests
             using (var client = new WsClient())
             using (var other = new WsClient())
             {
-                client.Send("0G");
+                client.Send("{}");
                 client.Send("0102030405060708");
 
                 byte[] packet;
@@ -75,7 +75,7 @@ namespace OmniaWCMService.Tests
                 Assert.StartsWith("127.0.0.1-", key);
                 Assert.Contains("New WebSocket client, ip: 127.0.0.1 port: " + key.Split('-')[1], _service.Log());
                 Assert.Null(other.Next(1500));
-                Assert.Contains("Unable to parse new message", _service.Log());
+                Assert.Contains("Unable to parse new message, ex: '{' is not a hex digit", _service.Log());
             }
         }
 
