@@ -262,7 +262,7 @@ namespace OmniaWCMService
                 // We should rest counters here
                 if (m_bStopped)
                 {
-                    m_bStopped = true;
+                    m_bStopped = false;
                     // clear the counters
                     _infoCounter = 0;
                     _warningCounter = 0;
@@ -278,6 +278,9 @@ namespace OmniaWCMService
                 // if it is not running
                 if (!bRunning)
                 {
+                    // a worker left from before Stop ends its last cycle first
+                    m_mainThread?.Join();
+
                     // set true the running state
                     bRunning = true;
 
@@ -615,17 +618,18 @@ namespace OmniaWCMService
             // CreateSubKey opens the key or creates it if it is missing, and it needs write access
             // to HKLM. With a null value, DeleteValue throws ArgumentException if the value does
             // not exist.
-            RegistryKey sk = Registry.LocalMachine.CreateSubKey(String.Format("SOFTWARE\\{0}\\{1}", ServiceInfo.ServiceName, section));
-
-            if (value == null)
+            using (RegistryKey sk = Registry.LocalMachine.CreateSubKey(String.Format("SOFTWARE\\{0}\\{1}", ServiceInfo.ServiceName, section)))
             {
-                // delete the value
-                sk.DeleteValue(key);
-            }
-            else
-            {
-                // then create or mod …
-                sk.SetValue(key, value);
+                if (value == null)
+                {
+                    // delete the value
+                    sk.DeleteValue(key);
+                }
+                else
+                {
+                    // then create or mod …
+                    sk.SetValue(key, value);
+                }
             }
         }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Threading;
 using Xunit;
 
 namespace OmniaWCMService.Tests
@@ -84,6 +86,48 @@ namespace OmniaWCMService.Tests
             finally
             {
                 task.Stop();
+            }
+        }
+
+        [Fact]
+        public void RestartWaitsForTheWorkerLeftFromBeforeStop()
+        {
+            var task = new GatedTask();
+            task.Start();
+            Assert.True(task.Entered.Wait(5000));
+            task.Stop();
+
+            var restart = new Thread(task.Start);
+            restart.Start();
+            Thread.Sleep(500);
+            task.Gate.Set();
+            Assert.True(restart.Join(5000));
+            task.Stop();
+
+            Assert.Equal(1, task.MostAtOnce);
+        }
+
+        /// <summary>
+        /// A task whose Work waits at a gate, counting how many of its cycles run at once.
+        /// </summary>
+        private sealed class GatedTask : OmniaWCMServiceCoreTask
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
+            public int MostAtOnce;
+            private int _running;
+
+            public GatedTask()
+                : base(null)
+            {
+            }
+
+            public override void Work()
+            {
+                MostAtOnce = Math.Max(MostAtOnce, Interlocked.Increment(ref _running));
+                Entered.Set();
+                Gate.Wait();
+                Interlocked.Decrement(ref _running);
             }
         }
     }
