@@ -282,20 +282,23 @@ namespace OmniaWCMService.Tasks
                         Left Join Subsystems S ON s.SubSystemID = C.SubSystemID 
                         Where C.Visible = 1 
                         AND   C.Deleted = 0");
-                // An empty result or a query error keeps the previous map. The catch also covers a
-                // NULL SGUID from the left join, or a duplicate ControllerID.
+                // An empty result or a query error keeps the previous map. A controller with no
+                // subsystem (a NULL SGUID from the left join) gets an empty SystemUid.
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     lock (_locDictionary)
                     {
                         _dictionaryTrafficLightControllers = dt.AsEnumerable()
-                                                                .Select(x => new { v = x.Field<Int32>("ControllerID"), u = new ControllerMapping() { Uid = x.Field<Guid>("GUID").ToString(), SystemUid = x.Field<Guid>("SGUID").ToString() } })
+                                                                .Select(x => new { v = x.Field<Int32>("ControllerID"), u = new ControllerMapping() { Uid = x.Field<Guid>("GUID").ToString(), SystemUid = x.Field<Guid?>("SGUID").ToString() } })
                                                                 .ToDictionary(v => v.v, v => v.u);
                         Info($"Added into Dictionary {_dictionaryTrafficLightControllers.Count()} TrafficLightControllers");
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Error("unable to read the traffic light controllers from the database", ex);
+            }
         }
         private void _messageBroker_Connected(object sender, MessageBrokerConnectionArgs e)
         {

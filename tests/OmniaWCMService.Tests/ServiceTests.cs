@@ -137,6 +137,11 @@ namespace OmniaWCMService.Tests
 
                 client.Send("000065000000");
                 Assert.Equal(CommandType.FinalizeCycle, commands.Next().Items.Single().Type);
+
+                client.Send("000168000000");     // controller 104, in no subsystem
+                Command noSubsystem = commands.Next().Items.Single();
+                Assert.Equal("c0a80165-0000-4000-8000-000000000104", noSubsystem.AssociatedAsset);
+                Assert.Equal("", noSubsystem.AssociatedSystem);
             }
         }
 
