@@ -89,7 +89,7 @@ namespace OmniaWCMService
         {
             get
             {
-                return _sessions.Count.ToString() + " client" + (_sessions.Count == 0 ? string.Empty : "s");
+                return _sessions.Count.ToString() + " client" + (_sessions.Count == 1 ? string.Empty : "s");
             }
         }
 
@@ -407,6 +407,10 @@ namespace OmniaWCMService
                                 {
                                     _signalGroupClients[msgKey].Remove(ctrlID);
                                 }
+                                if (_signalGroupClients[msgKey].Count == 0)
+                                {
+                                    _signalGroupClients.Remove(msgKey);
+                                }
                             }
                         }
                         else
@@ -542,7 +546,10 @@ namespace OmniaWCMService
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Warning("unable to send SGM message to clients", ex);
+            }
         }
         /// <summary>
         /// route messaggio ricevuto da un task dell'expert (esempio SGD01 data per veicoli)
@@ -564,7 +571,7 @@ namespace OmniaWCMService
 
             lock (_lockSignalGroupClients)
             {
-                 signalGroupClients = new Dictionary<string, Dictionary<int, DateTime>>(_signalGroupClients);
+                 signalGroupClients = _signalGroupClients.ToDictionary(x => x.Key, x => new Dictionary<int, DateTime>(x.Value));
             }
 
             if (signalGroupClients == null)
@@ -724,7 +731,10 @@ namespace OmniaWCMService
                     });
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Warning("unable to send signal group data to clients", ex);
+            }
         }
 
         /// <summary>
@@ -793,16 +803,20 @@ namespace OmniaWCMService
         private void CheckSGDTimeouts()
         {
             DateTime _now = DateTime.Now;
-            foreach (KeyValuePair<string, Dictionary<int, DateTime>> item in _signalGroupClients.ToList())
+            lock (_lockSignalGroupClients)
             {
-                foreach (KeyValuePair<int, DateTime> value in new Dictionary<int, DateTime>(item.Value))
+                foreach (KeyValuePair<string, Dictionary<int, DateTime>> item in _signalGroupClients.ToList())
                 {
-                    if ((_now - value.Value).TotalSeconds > 70)
+                    foreach (KeyValuePair<int, DateTime> value in new Dictionary<int, DateTime>(item.Value))
                     {
-                        lock (_lockSignalGroupClients)
+                        if ((_now - value.Value).TotalSeconds > 70)
                         {
                             _signalGroupClients[item.Key].Remove(value.Key);
-                        }                        
+                        }
+                    }
+                    if (item.Value.Count == 0)
+                    {
+                        _signalGroupClients.Remove(item.Key);
                     }
                 }
             }

@@ -192,9 +192,9 @@ namespace OmniaWCMService.Tests
             Assert.Matches(@"<td>SGM \d+ recv</td>", before);
 
             const string sockets = "<td>WebSocket Communications</td><td>Started</td><td>";
-            ServiceFixture.Until(() => page().Contains(sockets + "0 client</td>") ? "none" : null, 10000);
+            ServiceFixture.Until(() => page().Contains(sockets + "0 clients</td>") ? "none" : null, 10000);
             using (new WsClient())
-                ServiceFixture.Until(() => page().Contains(sockets + "1 clients</td>") ? "one" : null, 10000);
+                ServiceFixture.Until(() => page().Contains(sockets + "1 client</td>") ? "one" : null, 10000);
         }
 
         [Fact]
