@@ -110,8 +110,8 @@ namespace OmniaWCMService
             {
                 // Queries the service control manager on every read. A name that is not installed
                 // throws InvalidOperationException.
-                ServiceController sc = new ServiceController(this.ServiceName);
-                return sc.Status;
+                using (ServiceController sc = new ServiceController(this.ServiceName))
+                    return sc.Status;
             }
         }
 
@@ -171,8 +171,8 @@ namespace OmniaWCMService
         {
             try
             {
-                // Exceptions are logged and swallowed, so Windows sees the start as successful
-                // even when StartService throws.
+                // Exceptions are logged and thrown on, so Windows sees the start fail when
+                // StartService throws.
                 Init();
                 Logger.Instance.Info(this.ServiceName + "starting...");
                 StartService();
@@ -182,6 +182,7 @@ namespace OmniaWCMService
             catch (Exception exc)
             {
                 Logger.Instance.Error(this.ServiceName + ": unable to start!!", exc);
+                throw;
             }
         }
 

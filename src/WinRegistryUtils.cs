@@ -26,8 +26,8 @@ namespace OmniaWCMService
         {
             // CreateSubKey creates missing sections; it needs write access to HKLM, and any
             // failure here is thrown to the caller.
-            RegistryKey rgsKey = Registry.LocalMachine.CreateSubKey($@"SOFTWARE\{ServiceName}\{section}");
-            rgsKey.SetValue(key, value);
+            using (RegistryKey rgsKey = Registry.LocalMachine.CreateSubKey($@"SOFTWARE\{ServiceName}\{section}"))
+                rgsKey.SetValue(key, value);
         }
 
         public object GetKey(string section, string key)
@@ -36,7 +36,8 @@ namespace OmniaWCMService
             {
                 // A missing section makes OpenSubKey return null, and the resulting exception is
                 // caught, so a missing section and a missing value both yield null.
-                return Registry.LocalMachine.OpenSubKey($@"SOFTWARE\{ServiceName}\{section}").GetValue(key);
+                using (RegistryKey rgsKey = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\{ServiceName}\{section}"))
+                    return rgsKey.GetValue(key);
             }
             catch (Exception)
             {
