@@ -10,7 +10,7 @@ namespace OmniaWCMService
         /// </summary>
         public enum BCLASSIPCSERVER : byte
         {
-            OMNIX_REQUEST322 = 0x01     // web client request
+            OMNIX_REQUEST = 0x01        // web client request
         }
 
         private byte[] _packet;       

@@ -16,10 +16,10 @@ namespace OmniaWCMService
         public enum TYPE : byte
         {
             IPCCLIENT = 0x01,       // SGM packet for the web clients
-            EMERGENCY237 = 0x02,    // BrokerEmergencyMsg
+            EMERGENCY = 0x02,       // BrokerEmergencyMsg
             SGDCLIENT = 0x03,       // BrokerSgdMsg
             IPCSERVER = 0x06,       // web client packet for SGM
-            SIGNALOGDATA137 = 0x07  // diagnostic status for the web clients
+            SIGNALOGDATA = 0x07     // diagnostic status for the web clients
         }
 
         public static readonly byte eObjectTypeCentre = 0;

@@ -67,7 +67,7 @@ namespace OmniaWCMService
                     // and the packet bytes are passed on unchanged.
                     OmniaMsg msg = new OmniaMsg();
                     msg.PacketBytes = packetBytes;
-                    msg.bClass = 0x01;  // CLASS_COMMON     for CGI
+                    msg.bClass = (byte)OmniaMsgHeader.TYPE.IPCCLIENT;
                     msg.bType = 0x03;   // DEVICE_TC        for CGI
                     // Without a web-socket task the packet is dropped, though it has already been
                     // counted.

@@ -111,7 +111,7 @@ namespace OmniaWCMService
                 }
 
                 //ogni task notificherà+" ai clienti WS i suoi messagi Emergency
-                if (msg.bClass == (byte)OmniaMsg.TYPE.EMERGENCY237)
+                if (msg.bClass == (byte)OmniaMsg.TYPE.EMERGENCY)
                 {
                     var emergencyMsg = (BrokerEmergencyMsg)msg;
                     Task.Run(() =>
@@ -133,7 +133,7 @@ namespace OmniaWCMService
                 }
 
                 //ogni task notificherà+" ai clienti WS i suoi messagi Emergency SignalogMessage
-                if (msg.bClass == (byte)OmniaMsg.TYPE.SIGNALOGDATA137)
+                if (msg.bClass == (byte)OmniaMsg.TYPE.SIGNALOGDATA)
                 {
                     var diagnosticStatus = (OmniaMsg)msg;
                     Task.Run(() =>
@@ -367,7 +367,7 @@ namespace OmniaWCMService
                         appMsg.timestamp = timestamp;
                         appMsg.PacketBytes = msg;
                         appMsg.bClass = (byte)OmniaMsg.TYPE.IPCSERVER;
-                        appMsg.bType = (byte)OmniaMsg.BCLASSIPCSERVER.OMNIX_REQUEST322;
+                        appMsg.bType = (byte)OmniaMsg.BCLASSIPCSERVER.OMNIX_REQUEST;
 
 
                         _father.taskWCM.AppendToInbox(appMsg);

@@ -3,13 +3,13 @@ using Braroro.Elvovia.TC.Libs.DataModels.Protobuf.UserInterface;
 namespace OmniaWCMService.Models
 {
     /// <summary>
-    /// bClass 2 marks emergency notices forwarded from the broker to the web socket task.
+    /// bClass EMERGENCY marks emergency notices forwarded from the broker to the web socket task.
     /// </summary>
     public class BrokerEmergencyMsg : OmniaMsgHeader
     {
         public BrokerEmergencyMsg()
         {
-            bClass = 2;
+            bClass = (byte)TYPE.EMERGENCY;
         }
         public EmergencyNotificationUI EmergencyStatus { get; set; }
     }
