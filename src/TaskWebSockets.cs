@@ -265,8 +265,8 @@ namespace OmniaWCMService
                 }
             }
             catch { }
-            #endregion
         }
+        #endregion
 
         private void socketServer_NewMessageReceived(WebSocketSession session, string value)
         {
@@ -279,7 +279,7 @@ namespace OmniaWCMService
                 {
                     lock (_lockSessions)
                     {
-                        string sessionKey = session.RemoteEndPoint.Address.ToString().ToString() + @"-" + session.RemoteEndPoint.Port.ToString();
+                        string sessionKey = session.RemoteEndPoint.Address.ToString() + @"-" + session.RemoteEndPoint.Port.ToString();
                         if (_sessions.ContainsKey(sessionKey))
                         {
                             int tiud = -1;
@@ -332,7 +332,7 @@ namespace OmniaWCMService
 
                 // messaggio generico
                 byte[] packetBytes = StringUtils.HexStringToByteArray(value);
-                var msg = new byte[packetBytes.Length + 18];
+                var msg = new byte[packetBytes.Length + OmniaMsgHeader.iHeadSize];
                 //canale destinatario del messaggio IPC: 1=web
                 msg[0] = 1;// (byte)OmniaMsgHeader.CHANNEL.WEB;
 
@@ -355,7 +355,7 @@ namespace OmniaWCMService
                 OmniaMsgHeader.PutTimestamp(msg, 12, timestamp);
                 for (int i = 0; i < packetBytes.Length; i++)
                 {
-                    msg[i + 18] = packetBytes[i];
+                    msg[i + OmniaMsgHeader.iHeadSize] = packetBytes[i];
                 }
 
                 if (_father.taskWCM != null)
@@ -480,7 +480,7 @@ namespace OmniaWCMService
 
             lock (_lockSessions)
             {
-                string sessionKey = session.RemoteEndPoint.Address.ToString().ToString() + @"-" + session.RemoteEndPoint.Port.ToString();
+                string sessionKey = session.RemoteEndPoint.Address.ToString() + @"-" + session.RemoteEndPoint.Port.ToString();
                 if (_sessions.ContainsKey(sessionKey))
                 {
                     _sessions.Remove(sessionKey);
@@ -490,10 +490,10 @@ namespace OmniaWCMService
 
         private void SendIPCMessageToClients(byte[] vRec)
         {
-            Dictionary<string, WS> _sessions_2Send;
+            Dictionary<string, WS> sessionsToSend;
             lock (_lockSessions)
             {
-                _sessions_2Send = new Dictionary<string, WS>(_sessions);
+                sessionsToSend = new Dictionary<string, WS>(_sessions);
             }
 
             //dati web comm
@@ -502,20 +502,20 @@ namespace OmniaWCMService
                 if (vRec[(int)CommPacketOffsets.MSG_ID] != (byte) CommPacketOffsets.LOG_MSG_ID)
                 {
                     string msgKey = OmniaMsgHeader.GetMessageKey(vRec);
-                    if (!string.IsNullOrEmpty(msgKey) && _sessions_2Send.ContainsKey(msgKey))
+                    if (!string.IsNullOrEmpty(msgKey) && sessionsToSend.ContainsKey(msgKey))
                     {
-                        var ws = _sessions_2Send[msgKey];
+                        var ws = sessionsToSend[msgKey];
                         var msg = new OmniaWebSocketData();
                         msg.MessageId = vRec[(int)CommPacketOffsets.MSG_ID];
 
                         //0 - 17
-                        var header = new byte[18];
+                        var header = new byte[OmniaMsgHeader.iHeadSize];
                         //18 - n
-                        int bodyLenght = vRec.Length - 18;
+                        int bodyLenght = vRec.Length - OmniaMsgHeader.iHeadSize;
                         var body = new byte[bodyLenght];
 
-                        Array.Copy(vRec, 0, header, 0, 18);
-                        Array.Copy(vRec, 18, body, 0, bodyLenght);
+                        Array.Copy(vRec, 0, header, 0, OmniaMsgHeader.iHeadSize);
+                        Array.Copy(vRec, OmniaMsgHeader.iHeadSize, body, 0, bodyLenght);
 
                         msg.Header = StringUtils.ByteArrayToHexString(header);
                         msg.Body = StringUtils.ByteArrayToHexString(body);
@@ -538,9 +538,9 @@ namespace OmniaWCMService
                     msg.title = Encoding.ASCII.GetString(vRec, (int)CommPacketOffsets.EVENT_TITLE, vRec[(int)CommPacketOffsets.EVENT_TITLE_LENGHT]);
                     msg.description = Encoding.ASCII.GetString(vRec, (int)CommPacketOffsets.EVENT_TITLE + vRec[(int)CommPacketOffsets.EVENT_TITLE_LENGHT], vRec[(int)CommPacketOffsets.EVENT_DESC_LENGHT]);
                     // serialize into JSON string
-                    string json = Newtonsoft.Json.JsonConvert.SerializeObject(msg);
+                    string json = JsonConvert.SerializeObject(msg);
                                        
-                    foreach (var sess in _sessions_2Send.Values)
+                    foreach (var sess in sessionsToSend.Values)
                     {
                         sess.Session.Send(json);
                     }
@@ -558,7 +558,7 @@ namespace OmniaWCMService
         private void SendSignalGroupDataToClients(MeasurementCollection collection)
         {
             Dictionary<string, Dictionary<int, DateTime>> signalGroupClients;
-            Dictionary<string, WS> _sessions_2Send;
+            Dictionary<string, WS> sessionsToSend;
             DateTime timestamp;
 
             if (collection.Items.Count == 0)
@@ -566,7 +566,7 @@ namespace OmniaWCMService
 
             lock (_lockSessions)
             {
-                _sessions_2Send = new Dictionary<string, WS>(_sessions);
+                sessionsToSend = new Dictionary<string, WS>(_sessions);
             }
 
             lock (_lockSignalGroupClients)
@@ -683,7 +683,7 @@ namespace OmniaWCMService
                         msg[0] = (byte) CommPacketOffsets.SIGNAL_GROUP_ID;//0x02
                         msg[8] = (byte)(timestamp.Millisecond / 10);
                         OmniaMsgHeader.PutTimestamp(msg, 12, timestamp);
-                        OmniaMsgHeader.IntToByteArray(msg, 18, controllerId.Value);
+                        OmniaMsgHeader.IntToByteArray(msg, OmniaMsgHeader.iHeadSize, controllerId.Value);
                         int j = (int) CommPacketOffsets.SIGNAL_GROUP_DATA;//22
                         msg[j++] = (byte) items.Count();
                         msg[j++] = 1;
@@ -706,13 +706,13 @@ namespace OmniaWCMService
                         forSend.MessageId = msg[0];
 
                         //0 - 17
-                        byte[] header = new byte[18];
+                        byte[] header = new byte[OmniaMsgHeader.iHeadSize];
                         //18 - n
-                        int bodyLenght = msg.Length - 18;
+                        int bodyLenght = msg.Length - OmniaMsgHeader.iHeadSize;
                         var body = new byte[bodyLenght];
 
-                        Array.Copy(msg, 0, header, 0, 18);
-                        Array.Copy(msg, 18, body, 0, bodyLenght);
+                        Array.Copy(msg, 0, header, 0, OmniaMsgHeader.iHeadSize);
+                        Array.Copy(msg, OmniaMsgHeader.iHeadSize, body, 0, bodyLenght);
 
                         forSend.Header = StringUtils.ByteArrayToHexString(header);
                         forSend.Body = StringUtils.ByteArrayToHexString(body);
@@ -723,9 +723,9 @@ namespace OmniaWCMService
 
                         foreach (KeyValuePair<string, Dictionary<int, DateTime>> webClient in groupClient)
                         {
-                            if (_sessions_2Send.ContainsKey(webClient.Key))
+                            if (sessionsToSend.ContainsKey(webClient.Key))
                             {
-                                _sessions_2Send[webClient.Key].Session.Send(json);
+                                sessionsToSend[webClient.Key].Session.Send(json);
                             }
                         }
                     });
@@ -743,10 +743,10 @@ namespace OmniaWCMService
         /// <param name="data"></param>
         private void SendDiagnosticStatusMessageToClients(byte[] data)
         {
-            Dictionary<string, WS> _sessions_2Send;
+            Dictionary<string, WS> sessionsToSend;
             lock (_lockSessions)
             {
-                _sessions_2Send = new Dictionary<string, WS>(_sessions);
+                sessionsToSend = new Dictionary<string, WS>(_sessions);
             }
 
             //dati web elvovia
@@ -754,15 +754,14 @@ namespace OmniaWCMService
             {
                 var msg = new OmniaWebSocketData();
                 msg.Header = "Diagnostic status message";
-                msg.Body = System.Text.Encoding.UTF8.GetString(data);
+                msg.Body = Encoding.UTF8.GetString(data);
                 msg.LogMsg = string.Empty;
 
                 // serialize into JSON string
                 var json = JsonConvert.SerializeObject(msg);
-                var notUsed = JsonConvert.DeserializeObject(json);
 
                 //invio dati codificati ad applicazione browser
-                foreach (var ws in _sessions_2Send.Values)
+                foreach (var ws in sessionsToSend.Values)
                 {
                     ws.Session.Send(json);
                 }
@@ -777,18 +776,18 @@ namespace OmniaWCMService
         private void SendEmergencyToClients(BrokerEmergencyMsg message)
         {
 
-            IEnumerable<KeyValuePair<string, WS>> sessions_emergency_2Send = null;
+            IEnumerable<KeyValuePair<string, WS>> emergencySessionsToSend = null;
             //recupero sessioni con emergency attivo e per un tiud valido (login abilitato a notifiche emergency)
             lock (_lockSessions)
             {
-                sessions_emergency_2Send = _sessions.Where(x => x.Value.EmergencyEnabled && x.Value.UserID == message.EmergencyStatus.UserId).ToList();
+                emergencySessionsToSend = _sessions.Where(x => x.Value.EmergencyEnabled && x.Value.UserID == message.EmergencyStatus.UserId).ToList();
                 
             }
 
             //spedisco messaggio alle sessioni in chiaro
-            if (sessions_emergency_2Send != null)
+            if (emergencySessionsToSend != null)
             {
-                foreach (KeyValuePair<string, WS> session in sessions_emergency_2Send)
+                foreach (KeyValuePair<string, WS> session in emergencySessionsToSend)
                 {
                     try
                     {
@@ -802,14 +801,14 @@ namespace OmniaWCMService
 
         private void CheckSGDTimeouts()
         {
-            DateTime _now = DateTime.Now;
+            DateTime now = DateTime.Now;
             lock (_lockSignalGroupClients)
             {
                 foreach (KeyValuePair<string, Dictionary<int, DateTime>> item in _signalGroupClients.ToList())
                 {
                     foreach (KeyValuePair<int, DateTime> value in new Dictionary<int, DateTime>(item.Value))
                     {
-                        if ((_now - value.Value).TotalSeconds > 70)
+                        if ((now - value.Value).TotalSeconds > 70)
                         {
                             _signalGroupClients[item.Key].Remove(value.Key);
                         }
