@@ -26,7 +26,7 @@ namespace OmniaWCMService.Tasks
     public class TaskMessaging : OmniaWCMServiceCoreTask
     {
         public override string ConnectionsInfo => $"{_receivedMsgCounter} recv / {_sentMsgCounter} sent";
-        public override string TaskName => $"{_cfgMessageBrokerType} {"Message Broker Interface"}";
+        public override string TaskName => $"{_cfgMessageBrokerType} Message Broker Interface";
 
         private DateTime _dtNow;       
         private DateTime _lastReadConfiguration;
@@ -51,8 +51,7 @@ namespace OmniaWCMService.Tasks
 
         Dictionary<int, ControllerMapping> _dictionaryTrafficLightControllers;
         Dictionary<int, ControllerMapping> _dictionaryTmp;
-        private readonly object _locDictionary = new object();
-        private String _dictionarySystem;
+        private readonly object _lockDictionary = new object();
 
         OmniaMsgHeader _head = null;
 
@@ -69,8 +68,8 @@ namespace OmniaWCMService.Tasks
         }
         public override void Work()
         {
-            ClientSgdCommand q;
-            ClientWorkOrderCommand q2;
+            ClientSgdCommand sgdCommand;
+            ClientWorkOrderCommand workOrderCommand;
             CommandCollection newCommands = new CommandCollection();
             _dtNow = DateTime.Now;
             // Reloads registry settings at most every 30 seconds. The broker client is built only
@@ -82,85 +81,85 @@ namespace OmniaWCMService.Tasks
             }
             // Takes a snapshot under the lock, so a concurrent reload of the controller map cannot
             // change it during this pass.
-            lock (_locDictionary)
+            lock (_lockDictionary)
             {
                 _dictionaryTmp = new Dictionary<int, ControllerMapping>(_dictionaryTrafficLightControllers);
             }
-            Command tmpCommand;
+            Command command;
             while ((_head = ReadInbox()) != null)
             {
                 // bClass 4 is ClientSgdCommand; the value is set in its constructor.
                 if (4 == _head.bClass)
                 {
-                    q = (ClientSgdCommand)_head;
+                    sgdCommand = (ClientSgdCommand)_head;
                     // Requests from senders with no mapped controller are dropped silently.
-                    if (_dictionaryTmp.ContainsKey(q.idSender))
+                    if (_dictionaryTmp.ContainsKey(sgdCommand.idSender))
                     {
-                        tmpCommand = new Command()
+                        command = new Command()
                         {
                             StartTime = DateTime.UtcNow.ToTimestamp(),
-                            Type = q.IsRequestActive ? CommandType.ExecuteCycle : CommandType.FinalizeCycle,
+                            Type = sgdCommand.IsRequestActive ? CommandType.ExecuteCycle : CommandType.FinalizeCycle,
                             UId = Guid.NewGuid().ToString(),
-                            AssociatedSystem = _dictionaryTmp[q.idSender].SystemUid,
-                            AssociatedAsset = _dictionaryTmp[q.idSender].Uid,
+                            AssociatedSystem = _dictionaryTmp[sgdCommand.idSender].SystemUid,
+                            AssociatedAsset = _dictionaryTmp[sgdCommand.idSender].Uid,
                         };
-                        newCommands.Items.Add(tmpCommand);
+                        newCommands.Items.Add(command);
                     }
 
                 }
                 else
                 if (5 == _head.bClass)
                 {
-                    q2 = (ClientWorkOrderCommand)_head;
-                    tmpCommand = new Command()
+                    workOrderCommand = (ClientWorkOrderCommand)_head;
+                    command = new Command()
                     {
                         StartTime = DateTime.UtcNow.ToTimestamp(),
                         Type = CommandType.CreateWorkorder,
                         UId = Guid.NewGuid().ToString(),
                         AssociatedSystem = "OMNIA",
-                        AssociatedAsset = q2.Data.AssetUid,
+                        AssociatedAsset = workOrderCommand.Data.AssetUid,
                     };
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "SiteId",
-                        Value = Any.Pack(new AnyString() { Value = q2.Data.SiteId })
+                        Value = Any.Pack(new AnyString() { Value = workOrderCommand.Data.SiteId })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "AlarmIstanceId",
-                        Value = Any.Pack(new AnyInteger() { Value = q2.Data.AlarmInstanceId })
+                        Value = Any.Pack(new AnyInteger() { Value = workOrderCommand.Data.AlarmInstanceId })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "AssetNumber",
-                        Value = Any.Pack(new AnyString() { Value = q2.Data.AssetNumber })
+                        Value = Any.Pack(new AnyString() { Value = workOrderCommand.Data.AssetNumber })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "WorkType",
-                        Value = Any.Pack(new AnyString() { Value = q2.Data.WorkType })
+                        Value = Any.Pack(new AnyString() { Value = workOrderCommand.Data.WorkType })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "Priority",
-                        Value = Any.Pack(new AnyInteger() { Value = q2.Data.Priority })
+                        Value = Any.Pack(new AnyInteger() { Value = workOrderCommand.Data.Priority })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "Description",
-                        Value = Any.Pack(new AnyString() { Value = q2.Data.Description })
+                        Value = Any.Pack(new AnyString() { Value = workOrderCommand.Data.Description })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "ProblemCode",
-                        Value = Any.Pack(new AnyString() { Value = q2.Data.ProblemCode })
+                        Value = Any.Pack(new AnyString() { Value = workOrderCommand.Data.ProblemCode })
                     });
-                    tmpCommand.Parameters.Add(new Parameter()
+                    command.Parameters.Add(new Parameter()
                     {
                         Key = "FailureCode",
-                        Value = Any.Pack(new AnyString() { Value = q2.Data.FailureCode })
+                        Value = Any.Pack(new AnyString() { Value = workOrderCommand.Data.FailureCode })
                     });
-                    newCommands.Items.Add(tmpCommand);
+                    newCommands.Items.Add(command);
                 }
             }
             // All commands from one pass go into a single message, sent once to each outgoing
@@ -272,8 +271,8 @@ namespace OmniaWCMService.Tasks
         {
             try
             {
-                DatabaseLink dll = new DatabaseLink();
-                DataTable dt = dll.ExecuteQuery(@"
+                DatabaseLink db = new DatabaseLink();
+                DataTable dt = db.ExecuteQuery(@"
                         SELECT 
                             C.ControllerID, 
                             C.GUID, 
@@ -286,11 +285,11 @@ namespace OmniaWCMService.Tasks
                 // subsystem (a NULL SGUID from the left join) gets an empty SystemUid.
                 if (dt != null && dt.Rows.Count > 0)
                 {
-                    lock (_locDictionary)
+                    lock (_lockDictionary)
                     {
                         _dictionaryTrafficLightControllers = dt.AsEnumerable()
-                                                                .Select(x => new { v = x.Field<Int32>("ControllerID"), u = new ControllerMapping() { Uid = x.Field<Guid>("GUID").ToString(), SystemUid = x.Field<Guid?>("SGUID").ToString() } })
-                                                                .ToDictionary(v => v.v, v => v.u);
+                                                                .Select(x => new { id = x.Field<Int32>("ControllerID"), mapping = new ControllerMapping() { Uid = x.Field<Guid>("GUID").ToString(), SystemUid = x.Field<Guid?>("SGUID").ToString() } })
+                                                                .ToDictionary(x => x.id, x => x.mapping);
                         Info($"Added into Dictionary {_dictionaryTrafficLightControllers.Count()} TrafficLightControllers");
                     }
                 }
@@ -314,7 +313,7 @@ namespace OmniaWCMService.Tasks
         }
         private void MessageBroker_Connected(object sender, MessageBrokerConnectionArgs e)
         {
-            Debug($"Broker connection setup is ok");
+            Debug("Broker connection setup is ok");
             Debug($"Client wants to subcribe to: {string.Join(", ", _cfgTopicsIncoming)}");
         }
         private void LoadConfiguration()
