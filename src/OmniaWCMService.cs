@@ -225,7 +225,7 @@ namespace OmniaWCMService
             {
                 // After a kill, no task is created in the same pass. The emptied slot is refilled
                 // on the next pass: a task killed at minute N is re-created at minute N+1.
-                bool RestartAllTasks = false;
+                bool taskKilled = false;
                 try
                 {
                     // Scansione della taskList
@@ -244,7 +244,7 @@ namespace OmniaWCMService
                                 task.Stop();
                                 task.Error("Watchdog kills ME (because locked)");
                                 _taskList[i] = null;
-                                RestartAllTasks = true;
+                                taskKilled = true;
                             }
                             else
                             {
@@ -254,7 +254,7 @@ namespace OmniaWCMService
                         }
                     }
                     // istantiate missing (or being restarted) tasks
-                    if (!RestartAllTasks)
+                    if (!taskKilled)
                     {
                         // Task WebServer istantiation
                         if (taskWebServer == null)
