@@ -82,10 +82,10 @@ namespace OmniaWCMService
 
         public static int ByteArrayToInt(byte[] vBody, int iPos)
         {
-            return ((int)vBody[iPos] |
-                    ((int)vBody[iPos + 1] << 8) |
-                    ((int)vBody[iPos + 2] << 16) |
-                    ((int)vBody[iPos + 3] << 24));
+            return (vBody[iPos] |
+                    (vBody[iPos + 1] << 8) |
+                    (vBody[iPos + 2] << 16) |
+                    (vBody[iPos + 3] << 24));
         }
 
         public static void ShortToByteArray(byte[] vBody, int iPos, short iValue)
@@ -97,7 +97,7 @@ namespace OmniaWCMService
         public static short ByteArrayToShort(byte[] vBody, int iPos)
         {
             // Little-endian: bytes 0x34 0x12 read as 0x1234.
-            return (short)((int)vBody[iPos] | ((int)vBody[iPos + 1] << 8));
+            return (short)(vBody[iPos] | (vBody[iPos + 1] << 8));
         }
 
         /// <summary>
@@ -105,7 +105,7 @@ namespace OmniaWCMService
         /// </summary>
         public static ushort ByteArrayToUShort(byte[] vBody, int iPos)
         {
-            return (ushort)((int)vBody[iPos] | ((int)vBody[iPos + 1] << 8));
+            return (ushort)(vBody[iPos] | (vBody[iPos + 1] << 8));
         }
 
         public virtual int FromByteArray(byte[] vMsg, int iLen)

@@ -66,7 +66,7 @@ namespace OmniaWCMService
         protected Queue<OmniaMsgHeader> _mailbox = null;
 
         /// <summary>
-        /// Lokk for mailbox
+        /// Lock for mailbox
         /// </summary>
         protected Object mailLock = new Object();
 
@@ -91,9 +91,9 @@ namespace OmniaWCMService
         protected OmniaWCMService _father = null;
 
         /// <summary>
-        /// Th eprimary thread
+        /// The primary thread
         /// </summary>
-        private System.Threading.Thread m_mainThread = null;
+        private Thread m_mainThread = null;
 
         /// <summary>
         /// True if the thread is running ( main, primary thread )
@@ -171,9 +171,9 @@ namespace OmniaWCMService
             // Only a stored 1 means enabled. When no value exists, the default is written so later
             // reads return it. A non-int value throws InvalidCastException.
             if (isEnable != null)   // read from registry
-                defaultValue = ((int)isEnable == 1 ? true : false);
+                defaultValue = (int)isEnable == 1;
             else                    // or write to registry
-                WindowsRegistry.Instance.WriteKey(SubKey, "Enabled", defaultValue == true ? 1 : 0);
+                WindowsRegistry.Instance.WriteKey(SubKey, "Enabled", defaultValue ? 1 : 0);
 
             return defaultValue;
         }
@@ -259,7 +259,7 @@ namespace OmniaWCMService
         {
             try
             {
-                // We should rest counters here
+                // We should reset counters here
                 if (m_bStopped)
                 {
                     m_bStopped = false;
@@ -292,7 +292,7 @@ namespace OmniaWCMService
                     this.OnStart();
 
                     // main thread
-                    m_mainThread = new System.Threading.Thread(this.Run);
+                    m_mainThread = new Thread(this.Run);
                     // A repeated Start while running only logs. The mailbox survives Stop and
                     // Start, so queued messages are kept. OnStart runs before the thread starts,
                     // so Work sees its setup.
@@ -608,7 +608,7 @@ namespace OmniaWCMService
         }
 
         /// <summary>
-        /// Wirte value to registry
+        /// Write value to registry
         /// </summary>
         /// <param name="section"></param>
         /// <param name="key"></param>

@@ -116,7 +116,7 @@ namespace OmniaWCMService
             {
                 // Example output: "SGM 42 recv" when Info_SPX returns 1 for the peer, otherwise
                 // "SGM faulty", which is also the result before OnStart and after OnStop.
-                return _ipcStrConnTo + ((_ipc != null && _ipc.Info_SPX(_ipcStrConnTo) == 1) == true ? " " + _msgCounter.ToString() + " recv" : " faulty");
+                return _ipcStrConnTo + (_ipc != null && _ipc.Info_SPX(_ipcStrConnTo) == 1 ? " " + _msgCounter.ToString() + " recv" : " faulty");
             }
         }
     }

@@ -43,7 +43,7 @@ namespace OmniaWCMService
 					cBuffer[i + 1] = (char)(cBuffer[i + 1] ^ Convert.ToChar(0x03));         // 3
 			}
 
-			return new string(cBuffer).ToString();
+			return new string(cBuffer);
 		}
 	}
 }
